@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using PylonC.NET;
-using UT.Diagnostics;
+using DRAVALIN.Diagnostics;
 
 namespace DRAVALIN.Device
 {
@@ -36,7 +36,7 @@ namespace DRAVALIN.Device
             m_Feature = aFeature;
             // The flag starts true for categories and Collapse flips it right away, so a new
             // category item opens at single-row height.
-            m_IsCollapse = m_Feature.Type == EGenApiNodeType.CategoryNode;
+            m_IsCollapse = m_Feature.Type == EGenApiNodeType.Category;
 
             CreateUI(Shift);
             Collapse();
@@ -95,7 +95,7 @@ namespace DRAVALIN.Device
         public void Collapse()
         {
             this.SuspendLayout();
-            if (m_Feature.Type == EGenApiNodeType.CategoryNode)
+            if (m_Feature.Type == EGenApiNodeType.Category)
             {
                 m_IsCollapse = !m_IsCollapse;
                 if (m_IsCollapse) this.Height += SINGLEITEMHEIGHT * m_Feature.Category.Count;
@@ -110,7 +110,7 @@ namespace DRAVALIN.Device
         {
             if (m_Feature!=null)
             {
-                if (m_Feature.Type == EGenApiNodeType.CategoryNode)
+                if (m_Feature.Type == EGenApiNodeType.Category)
                 {
                     // Indented by Shift spaces per nesting level. Example: Shift 2 gives "
                     // [+].Exposure" when m_Feature.Collapse is true.
@@ -131,7 +131,7 @@ namespace DRAVALIN.Device
                     case EGenApiNodeType.BooleanNode:
                         CreateFeatureCheckBox(m_Feature);
                         break;
-                    case EGenApiNodeType.CategoryNode:
+                    case EGenApiNodeType.Category:
                         Shift++;
                         // Items with Dock Top stack later-added controls above earlier ones.
                         // Adding children from last to first therefore shows them in Category

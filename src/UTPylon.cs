@@ -1077,6 +1077,9 @@ namespace DRAVALIN.Device
 
             item = new PylonGrabResult();
             item.Handle = grabResult.hBuffer;
+            // The bitmaps of SnapToFile and GetBitmap take the size of the frame.
+            m_Width = grabResult.SizeX;
+            m_Height = grabResult.SizeY;
             {
                 Object __lockObj = null;
                 try
