@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using PylonC.NET;
 using DRAVALIN.Diagnostics;
@@ -48,13 +49,13 @@ namespace DRAVALIN.Device
         /// </summary>
         public void Clear()
         {
-            foreach (Control control in splitContainer1.Panel2.Controls)
+            foreach (Control control in splitContainer1.Panel2.Controls.Cast<Control>().ToArray())
             {
                 control.Dispose();
             }
             splitContainer1.Panel2.Controls.Clear();
 
-            foreach (Control control in panelCategory.Controls)
+            foreach (Control control in panelCategory.Controls.Cast<Control>().ToArray())
             {
                 control.Dispose();
             }

@@ -216,6 +216,17 @@ namespace DRAVALIN.Device {
         }
 
         /// <summary>
+        /// Mono's ShowDialog disables every other open Form, and so the feature items nested in
+        /// this form, which are Forms too; they are enabled again once the dialog shows.
+        /// </summary>
+        protected override void OnShown(EventArgs e) {
+            foreach (Form item in Application.OpenForms) {
+                if (!item.TopLevel && this.Contains(item)) item.Enabled = true;
+            }
+            base.OnShown(e);
+        }
+
+        /// <summary>
         /// 设计器支持所需的方法 - 不要
         /// 使用代码编辑器修改此方法的内容。
         /// </summary>
