@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using DRAVALIN.CommonUtility;
 using DRAVALIN.Device;
 using PylonC.NET;
 using Xunit;
@@ -100,7 +101,8 @@ namespace BaslerPylon.Tests
             UTPylon camera = Open();
             Assert.True(camera.StartCapture());
             // The form stops the grab before it reads the nodes, so a new grab can start.
-            Form form = (Form)camera.GetSetupForm();
+            iSetupForm setup = camera.GetSetupForm();
+            Form form = (Form)setup;
             Assert.True(camera.StartCapture());
             Assert.True(camera.StopCapture());
 
@@ -111,6 +113,16 @@ namespace BaslerPylon.Tests
             ComboBox selector = (ComboBox)All(form).Single(c => c.Name == "comboboxTrigger Selector");
             Assert.Equal(new object[] { "Acquisition Start", "Frame Start" }, selector.Items.Cast<object>().ToArray());
             Assert.Equal("Frame Start", selector.SelectedItem);
+
+            // Shown as the host shows it, as a dialog, every nested item stays enabled; a new
+            // form disposes the old one with all its parts.
+            bool enabled = false;
+            form.Shown += (sender, e) => { enabled = All(form).OfType<Form>().All(part => part.Enabled); form.Close(); };
+            setup.ShowDialog(null);
+            Assert.True(enabled);
+            Control[] parts = All(form).ToArray();
+            camera.GetSetupForm();
+            Assert.All(parts, part => Assert.True(part.IsDisposed));
 
         }
     }
