@@ -356,12 +356,7 @@ namespace PylonC.NET
 
         internal void SetAcquiring(bool acquiring)
         {
-            if (Acquiring == acquiring) return;
             Acquiring = acquiring;
-            foreach (Node node in Nodes.Values)
-            {
-                if (node.LockedWhileGrabbing) Changed(node);
-            }
             Monitor.PulseAll(Emu.Sync);
         }
 
