@@ -89,11 +89,10 @@ namespace PylonC.NET
         }
     }
 
-    public enum EPylonGrabStatus { _UndefinedGrabStatus = -1, Idle, Queued, Grabbed, Canceled, Failed }
+    public enum EPylonGrabStatus { Idle, Grabbed, Canceled, Failed }
 
     public enum EPylonPixelType
     {
-        PixelType_Undefined = -1,
         PixelType_Mono8,
         PixelType_RGB8packed,
         PixelType_BGR8packed,
@@ -115,5 +114,5 @@ namespace PylonC.NET
         Category
     }
 
-    public enum EGenApiNameSpace { Custom, Standard }
+    public enum EGenApiNameSpace { Standard }
 }
