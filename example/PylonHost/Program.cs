@@ -36,7 +36,7 @@ namespace PylonHost
                 HandIn(camera);
                 return Run(camera, args) ? 0 : 1;
             }
-            catch (ArgumentException e)
+            catch (Exception e) when (e is ArgumentException || e is IOException || e is System.Xml.XmlException)
             {
                 Console.Error.WriteLine(e.Message);
                 return 1;
