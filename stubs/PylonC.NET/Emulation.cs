@@ -92,10 +92,11 @@ namespace PylonC.NET
     internal sealed class DeviceInfo
     {
         internal readonly List<KeyValuePair<string, string>> Properties = new List<KeyValuePair<string, string>>();
+        internal readonly string Serial;
 
         internal DeviceInfo(int index)
         {
-            string serial = "0815-" + index.ToString("D4");
+            string serial = Serial = "0815-" + index.ToString("D4");
             Add("FriendlyName", "Basler Emulation (" + serial + ")");
             Add("FullName", "Emulation (" + serial + ")");
             Add("SerialNumber", serial);
@@ -229,7 +230,6 @@ namespace PylonC.NET
         internal readonly List<DeviceCallbackHandler> RemovalCallbacks = new List<DeviceCallbackHandler>();
         internal bool IsOpen, Removed, Acquiring, Destroyed;
         internal long FrameCount;
-        internal long FramesThisAcquisition;
 
         internal Camera(DeviceInfo info)
         {
@@ -253,7 +253,7 @@ namespace PylonC.NET
                 Category("AnalogControls", "Analog Controls", Int("GainRaw", 0, 500, 1, 100)),
                 Category("AcquisitionTrigger", "Acquisition Controls",
                     Enum("AcquisitionMode", "Continuous", "SingleFrame"),
-                    Cmd("AcquisitionStart", () => { FramesThisAcquisition = 0; SetAcquiring(true); }),
+                    Cmd("AcquisitionStart", () => SetAcquiring(true)),
                     Cmd("AcquisitionStop", () => SetAcquiring(false)),
                     Nodes["TriggerSelector"], Enum("TriggerMode", "Off", "On"),
                     Float("ExposureTimeAbs", 100.0, 100000.0, 1000.0)),
@@ -264,18 +264,18 @@ namespace PylonC.NET
 
         #region Node map construction
 
-        private Node Add(string name, EGenApiNodeType type, object value)
+        /// <summary>Adds a node; its display name is the spaced-out name unless one is given.</summary>
+        private Node Add(string name, EGenApiNodeType type, object value, string displayName = null)
         {
             Node node = new Node { Cam = this, Name = name, Type = type, Value = value };
-            node.DisplayName = Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", " ");
+            node.DisplayName = displayName ?? Spaced(name);
             Nodes[name] = node;
             return node;
         }
 
         private Node Category(string name, string displayName, params Node[] features)
         {
-            Node node = Add(name, EGenApiNodeType.Category, null);
-            node.DisplayName = displayName;
+            Node node = Add(name, EGenApiNodeType.Category, null, displayName);
             node.Items.AddRange(features);
             return node;
         }
@@ -309,10 +309,16 @@ namespace PylonC.NET
             Node node = Add(name, EGenApiNodeType.EnumerationNode, entries[0]);
             foreach (string symbolic in entries)
             {
-                node.Items.Add(Add("EnumEntry_" + name + "_" + symbolic, EGenApiNodeType.EnumEntry, symbolic));
-                node.Items[node.Items.Count - 1].DisplayName = Regex.Replace(symbolic, "(?<=[a-z])(?=[A-Z])", " ");
+                node.Items.Add(Add("EnumEntry_" + name + "_" + symbolic, EGenApiNodeType.EnumEntry, symbolic,
+                    Spaced(symbolic)));
             }
             return node;
+        }
+
+        /// <summary>"ExposureTimeAbs" gives "Exposure Time Abs".</summary>
+        private static string Spaced(string name)
+        {
+            return Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", " ");
         }
 
         private Node Entry(Node enumeration, string symbolic)
@@ -334,7 +340,7 @@ namespace PylonC.NET
         /// <summary>Features are usable only while the camera is open and still attached.</summary>
         internal void CheckUsable()
         {
-            if (Removed) Emu.Fail("The device has been removed.", "The camera " + Info.Properties[2].Value + " is no longer attached.");
+            if (Removed) Emu.Fail("The device has been removed.", "The camera " + Info.Serial + " is no longer attached.");
             if (!IsOpen) Emu.Fail("The device is not open.", "Open the device before using its features.");
         }
 
@@ -381,7 +387,6 @@ namespace PylonC.NET
         {
             StreamGrabber grabber = Grabber;
             if (!Acquiring || Removed || !grabber.Prepared || grabber.Queue.Count == 0) return false;
-            if (Nodes["AcquisitionMode"].Value.Equals("SingleFrame") && FramesThisAcquisition > 0) return false;
 
             GrabBuffer buffer = grabber.Queue[0];
             grabber.Queue.RemoveAt(0);
@@ -415,7 +420,6 @@ namespace PylonC.NET
                 result.Status = EPylonGrabStatus.Grabbed;
             }
             FrameCount++;
-            FramesThisAcquisition++;
             grabber.Results.Add(result);
             if (Nodes["AcquisitionMode"].Value.Equals("SingleFrame")) SetAcquiring(false);
             return true;
