@@ -215,14 +215,14 @@ namespace DRAVALIN.Device
             // Shown with two decimals in the current culture, e.g. 1234.5678 becomes "1234.57".
             textbox.Text = System.Convert.ToDouble(aFeature.Value).ToString("0.00");
             textbox.Tag = aFeature;
-            textbox.KeyPress += new KeyPressEventHandler(this.FeatureText_KeyPress);
+            textbox.TextChanged += new EventHandler(this.FeatureText_TextChanged);
 
             textbox.Parent= splitContainer1.Panel2;
             splitContainer1.Panel2.Controls.Add(textbox);
             textbox.Dock =DockStyle.Fill;
         }
 
-        private void FeatureText_KeyPress(object sender, KeyPressEventArgs e)
+        private void FeatureText_TextChanged(object sender, EventArgs e)
         {
             if (sender is TextBox)
             {
@@ -405,7 +405,7 @@ namespace DRAVALIN.Device
 
         protected override void Dispose(bool disposing)
         {
-            Clear();
+            if (disposing) Clear();
             if (disposing && (components != null))
             {
                 components.Dispose();

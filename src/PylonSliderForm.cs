@@ -24,7 +24,7 @@ namespace DRAVALIN.Device
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-            Reset();
+            if (disposing) Reset();
             if (disposing && (components != null))
             {
                 components.Dispose();
@@ -317,12 +317,12 @@ namespace DRAVALIN.Device
                         {
                             int newValue = System.Convert.ToInt32(textBoxCurrentValue.Text);
                             // Clamped to the slider range, which holds the node's Minimum and
-                            // Maximum. Unlike the Scroll handler, the value is not snapped to
-                            // SmallChange.
+                            // Maximum, then snapped down to SmallChange as the Scroll handler does.
                             if (newValue < trackBarValue.Minimum)
                                 newValue = trackBarValue.Minimum;
                             else if (newValue > trackBarValue.Maximum)
                                 newValue = trackBarValue.Maximum;
+                            newValue -= (newValue - trackBarValue.Minimum) % trackBarValue.SmallChange;
                             // The slider is moved before the camera write, so it shows the entered
                             // value even if the write then fails.
                             trackBarValue.Value = newValue;

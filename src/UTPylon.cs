@@ -51,18 +51,23 @@ namespace DRAVALIN.Device
 
         public override void Dispose()
         {
-            if (m_hGrabber != null)
-            {
-                this.Close();
-            }
+            // A second Dispose finds the handles released and does nothing, so each instance
+            // lowers the shared count once.
+            if (m_hGrabber == null) return;
 
-            // Clearing the run flag ends the grab loop, and Join waits until Execute has returned.
+            // Clearing the run flag ends the grab loop, and Join waits until Execute has returned,
+            // so the grab is cleaned up before the camera is closed.
             if ((m_GrabThread != null) && (m_GrabThread.IsAlive))
             {
                 m_GrabThreadRun = false;
                 m_GrabThread.Join();
             }
             m_GrabThread = null;
+
+            if (m_hGrabber != null)
+            {
+                this.Close();
+            }
 
             if (m_Buffers != null)
             {
@@ -272,11 +277,15 @@ namespace DRAVALIN.Device
                 if ((m_GrabbedBuffers.Count > 0))
                 {
                     // Copies the oldest queued frame, not the newest, and sets aBufferSize to its
-                    // byte count. The destination must hold at least that many bytes.
+                    // byte count. The destination must hold at least that many bytes; a null
+                    // destination gets the byte count alone.
                     aBufferSize = (UInt64)m_GrabbedBuffers[0].ImageData.Buffer.LongLength;
-                    GCHandle hImgBuf = GCHandle.Alloc(m_GrabbedBuffers[0].ImageData.Buffer, GCHandleType.Pinned);
-                    Win32Warpper.CopyMemory(hBuffer, hImgBuf.AddrOfPinnedObject(), aBufferSize);
-                    hImgBuf.Free();
+                    if (hBuffer != IntPtr.Zero)
+                    {
+                        GCHandle hImgBuf = GCHandle.Alloc(m_GrabbedBuffers[0].ImageData.Buffer, GCHandleType.Pinned);
+                        Win32Warpper.CopyMemory(hBuffer, hImgBuf.AddrOfPinnedObject(), aBufferSize);
+                        hImgBuf.Free();
+                    }
                 }
             }
             finally
@@ -317,12 +326,14 @@ namespace DRAVALIN.Device
 
             Rectangle pRectangle = new Rectangle(0, 0, m_Bitmap32.Width, m_Bitmap32.Height);
             BitmapData pBitmapData = m_Bitmap32.LockBits(pRectangle, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-            // Copies Stride × Height bytes. A 32bpp bitmap has a stride of Width × 4, so a 1280 ×
-            // 1024 frame copies 5,242,880 bytes, and the pinned source buffer must hold at least
-            // that many.
-            Win32Warpper.CopyMemory(pBitmapData.Scan0, hImgBuf.AddrOfPinnedObject(), (ulong)(pBitmapData.Stride * pBitmapData.Height));
+            // A colour frame copies Stride × Height bytes. A 32bpp bitmap has a stride of Width × 4,
+            // so a 1280 × 1024 frame copies 5,242,880 bytes, and the pinned source buffer must hold
+            // at least that many. A Mono8 frame has one byte a pixel and is spread to grey.
+            if (pImg.Color) Win32Warpper.CopyMemory(pBitmapData.Scan0, hImgBuf.AddrOfPinnedObject(), (ulong)(pBitmapData.Stride * pBitmapData.Height));
+            else CopyMono8(pImg, pBitmapData);
             m_Bitmap32.UnlockBits(pBitmapData);
             pBitmapData = null;
+            hImgBuf.Free();
 
             if (m_Bitmap24 == null || m_Bitmap24.Width != m_Width || m_Bitmap24.Height != m_Height)
             {
@@ -348,13 +359,13 @@ namespace DRAVALIN.Device
                 if (pGraphics != null) pGraphics.Dispose();
             }
 
-            FileStream pSaveFileStream = new FileStream(aFileName, FileMode.Create);
-            m_Bitmap24.Save(pSaveFileStream, aType);
-            pSaveFileStream.Flush();
-            pSaveFileStream.Close();
-            pSaveFileStream.Dispose();
+            using (FileStream pSaveFileStream = new FileStream(aFileName, FileMode.Create))
+            {
+                m_Bitmap24.Save(pSaveFileStream, aType);
+                pSaveFileStream.Flush();
+                pSaveFileStream.Close();
+            }
 
-            hImgBuf.Free();
             isSuccess = true;
             pImg = null;
             return isSuccess;
@@ -383,9 +394,11 @@ namespace DRAVALIN.Device
 
             Rectangle pRectangle = new Rectangle(0, 0, m_Bitmap32.Width, m_Bitmap32.Height);
             BitmapData pBitmapData = m_Bitmap32.LockBits(pRectangle, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-            Win32Warpper.CopyMemory(pBitmapData.Scan0, hImgBuf.AddrOfPinnedObject(), (ulong)(pBitmapData.Stride * pBitmapData.Height));
+            if (pImg.Color) Win32Warpper.CopyMemory(pBitmapData.Scan0, hImgBuf.AddrOfPinnedObject(), (ulong)(pBitmapData.Stride * pBitmapData.Height));
+            else CopyMono8(pImg, pBitmapData);
             m_Bitmap32.UnlockBits(pBitmapData);
             pBitmapData = null;
+            hImgBuf.Free();
 
             // The output bitmap is sized to the requested crop and is reused while that size stays
             // the same.
@@ -439,13 +452,13 @@ namespace DRAVALIN.Device
                 if (pGraphics != null) pGraphics.Dispose();
             }
 
-            FileStream pSaveFileStream = new FileStream(aFileName, FileMode.Create);
-            m_Bitmap24.Save(pSaveFileStream, aType);
-            pSaveFileStream.Flush();
-            pSaveFileStream.Close();
-            pSaveFileStream.Dispose();
+            using (FileStream pSaveFileStream = new FileStream(aFileName, FileMode.Create))
+            {
+                m_Bitmap24.Save(pSaveFileStream, aType);
+                pSaveFileStream.Flush();
+                pSaveFileStream.Close();
+            }
 
-            hImgBuf.Free();
             isSuccess = true;
             pImg = null;
             return isSuccess; ;
@@ -472,9 +485,11 @@ namespace DRAVALIN.Device
 
             Rectangle pRectangle = new Rectangle(0, 0, m_Bitmap32.Width, m_Bitmap32.Height);
             BitmapData pBitmapData = m_Bitmap32.LockBits(pRectangle, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-            Win32Warpper.CopyMemory(pBitmapData.Scan0, hImgBuf.AddrOfPinnedObject(), (ulong)(pBitmapData.Stride * pBitmapData.Height));
+            if (pImg.Color) Win32Warpper.CopyMemory(pBitmapData.Scan0, hImgBuf.AddrOfPinnedObject(), (ulong)(pBitmapData.Stride * pBitmapData.Height));
+            else CopyMono8(pImg, pBitmapData);
             m_Bitmap32.UnlockBits(pBitmapData);
             pBitmapData = null;
+            hImgBuf.Free();
 
             if (m_Bitmap24 == null || m_Bitmap24.Width != m_Width || m_Bitmap24.Height != m_Height)
             {
@@ -499,7 +514,6 @@ namespace DRAVALIN.Device
                 if (pGraphics != null) pGraphics.Dispose();
             }
 
-            hImgBuf.Free();
             pImg = null;
             // The returned bitmap is owned by this instance. It is overwritten by the next
             // snapshot and is disposed when the frame size changes or on Dispose.
@@ -741,6 +755,19 @@ namespace DRAVALIN.Device
         private String GetLastErrorMessage()
         {
             return String.Format("Error:{0}\nDetial:{1}\n", GenApi.GetLastErrorMessage(), GenApi.GetLastErrorDetail());
+        }
+
+        /// <summary>
+        /// Spreads each Mono8 byte to a grey BGRA pixel of the locked 32bpp bitmap.
+        /// </summary>
+        private static void CopyMono8(PylonImage aImage, BitmapData aBitmapData)
+        {
+            Int32[] pixels = new Int32[aBitmapData.Width * aBitmapData.Height];
+            for (int i = 0; i < pixels.Length; i++)
+            {
+                pixels[i] = unchecked((Int32)0xFF000000) | (aImage.Buffer[i] * 0x010101);
+            }
+            Marshal.Copy(pixels, 0, aBitmapData.Scan0, pixels.Length);
         }
 
         private void UpdateLastError()

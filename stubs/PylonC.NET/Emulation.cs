@@ -237,13 +237,14 @@ namespace PylonC.NET
             Grabber = new StreamGrabber(this);
             Node width = Int("Width", 16, 1280, 1, 640);
             Node height = Int("Height", 16, 1024, 1, 480);
-            Node format = Enum("PixelFormat", "RGB8Packed", "BGR8Packed");
+            Node format = Enum("PixelFormat", "RGB8Packed", "BGR8Packed", "Mono8");
             width.LockedWhileGrabbing = height.LockedWhileGrabbing = format.LockedWhileGrabbing = true;
             Node payload = Int("PayloadSize", 0, 1280 * 1024 * 3, 1, 0);
             payload.ReadOnly = true;
-            payload.Compute = () => Integer("Width") * Integer("Height") * 3;
+            payload.Compute = () => Integer("Width") * Integer("Height") * (Nodes["PixelFormat"].Value.Equals("Mono8") ? 1 : 3);
             width.Dependents.Add(payload);
             height.Dependents.Add(payload);
+            format.Dependents.Add(payload);
             Node frameBurst = Entry(Enum("TriggerSelector", "AcquisitionStart", "FrameStart", "FrameBurstStart"), "FrameBurstStart");
             frameBurst.Unavailable = true;
 
@@ -382,6 +383,7 @@ namespace PylonC.NET
         /// <summary>
         /// Fills the oldest queued buffer with the test pattern from the current node values:
         /// red (x + n) mod 256, green y mod 256, blue GainRaw x ExposureTimeAbs / 1000 up to 255.
+        /// A Mono8 frame holds the red value alone.
         /// </summary>
         internal bool TakeFrame()
         {
@@ -391,10 +393,10 @@ namespace PylonC.NET
             GrabBuffer buffer = grabber.Queue[0];
             grabber.Queue.RemoveAt(0);
             int width = (int)Integer("Width"), height = (int)Integer("Height");
-            bool bgr = Nodes["PixelFormat"].Value.Equals("BGR8Packed");
+            bool bgr = Nodes["PixelFormat"].Value.Equals("BGR8Packed"), mono = Nodes["PixelFormat"].Value.Equals("Mono8");
             PylonGrabResult_t result = new PylonGrabResult_t();
             result.hBuffer = Emu.Make<PYLON_STREAMBUFFER_HANDLE>(buffer);
-            result.PixelType = bgr ? EPylonPixelType.PixelType_BGR8packed : EPylonPixelType.PixelType_RGB8packed;
+            result.PixelType = mono ? EPylonPixelType.PixelType_Mono8 : bgr ? EPylonPixelType.PixelType_BGR8packed : EPylonPixelType.PixelType_RGB8packed;
             result.SizeX = width;
             result.SizeY = height;
             byte[] data = buffer.Bytes;
@@ -412,6 +414,7 @@ namespace PylonC.NET
                     for (int x = 0; x < width; x++)
                     {
                         byte red = (byte)((x + FrameCount) % 256);
+                        if (mono) { data[i++] = red; continue; }
                         data[i++] = bgr ? blue : red;
                         data[i++] = (byte)(y % 256);
                         data[i++] = bgr ? red : blue;

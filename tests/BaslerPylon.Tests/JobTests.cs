@@ -75,6 +75,10 @@ namespace BaslerPylon.Tests
             Snap(camera, () => camera.SnapToFile(cropped, ImageFormat.Png, 100, 50));
             using (Bitmap bitmap = new Bitmap(cropped)) Assert.Equal(new Size(100, 50), bitmap.Size);
             Assert.Equal(Color.FromArgb((270 + 1) % 256, 215, 100), Pixel(cropped, 0, 0));
+
+            // A monochrome frame (n = 2) has one byte a pixel, shown as grey.
+            GenApi.NodeFromString(camera.GetNodeFromDevice("PixelFormat"), "Mono8");
+            Assert.Equal(Color.FromArgb(46, 46, 46), Pixel(SnapPng(camera), 300, 200));
         }
 
         [Fact]
@@ -87,8 +91,10 @@ namespace BaslerPylon.Tests
             camera.OnAcquisition = (buffer, size, last) => sizes.Add(size);
             camera.OnImageReady = id =>
             {
+                // A null destination asks for the size alone.
                 UInt64 size = 0;
-                IntPtr copy = Marshal.AllocHGlobal(640 * 480 * 4);
+                camera.GetBuffer(IntPtr.Zero, ref size);
+                IntPtr copy = Marshal.AllocHGlobal((IntPtr)(long)size);
                 camera.GetBuffer(copy, ref size);
                 byte[] pixel = new byte[4];
                 Marshal.Copy(copy, pixel, 0, 4);
@@ -107,6 +113,15 @@ namespace BaslerPylon.Tests
             Assert.Equal(sizes, copied);
             Assert.Equal(new byte[] { 100, 0, 0, 255 }, firstPixels[0]);
             Assert.Equal(new byte[] { 100, 0, 1, 255 }, firstPixels[1]);
+
+            // Disposed while it grabs, the camera stops the grab first and reports no error.
+            bool grabError = false;
+            stopped.Reset();
+            camera.OnGrabError = (e, message) => grabError = true;
+            Assert.True(camera.StartCapture());
+            Release(camera);
+            Assert.True(stopped.WaitOne(0));
+            Assert.False(grabError);
         }
 
         [Fact]
@@ -158,9 +173,16 @@ namespace BaslerPylon.Tests
             Raise(gainText, "OnKeyPress", new KeyPressEventArgs('\r'));
             Assert.Equal(250, GenApi.IntegerGetValue(camera.GetNodeFromDevice("GainRaw")));
 
+            // The packet size goes in steps of 4 from 220; an entry between steps takes the step below.
+            PylonSliderForm packet = All(form).OfType<PylonSliderForm>().Single(s => s.NodeName == "Gev SCPSPacket Size");
+            TextBox packetText = All(packet).OfType<TextBox>().Single();
+            packetText.Text = "1501";
+            Raise(packetText, "OnKeyPress", new KeyPressEventArgs('\r'));
+            Assert.Equal(1500, GenApi.IntegerGetValue(camera.GetNodeFromDevice("GevSCPSPacketSize")));
+            Assert.Equal(new object[] { "1500", 1500 }, new object[] { packetText.Text, All(packet).OfType<TrackBar>().Single().Value });
+
             TextBox exposureText = (TextBox)Find(form, "textboxExposure Time Abs");
             exposureText.Text = "2500";
-            Raise(exposureText, "OnKeyPress", new KeyPressEventArgs('0'));
             Assert.Equal(2500.0, GenApi.FloatGetValue(camera.GetNodeFromDevice("ExposureTimeAbs")));
 
             Raise(Find(form, "buttonAcquisition Start"), "OnClick", EventArgs.Empty);

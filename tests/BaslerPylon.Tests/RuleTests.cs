@@ -20,6 +20,8 @@ namespace BaslerPylon.Tests
             UTPylon first = Create(), second = Create();
             Assert.Equal(2, UTPylon.StaticNumOfDevice);
             Release(first);
+            first.Dispose();
+            Assert.Equal(1, UTPylon.StaticNumOfDevice);
             Assert.Equal(2u, Pylon.EnumerateDevices());
             Release(second);
             Assert.Equal(0, UTPylon.StaticNumOfDevice);
@@ -93,6 +95,11 @@ namespace BaslerPylon.Tests
             Snap(camera, () => { Bitmap bitmap = camera.GetBitmap(); size = bitmap.Size; last = bitmap.GetPixel(319, 199); return true; });
             Assert.Equal(new Size(320, 200), size);
             Assert.Equal(Color.FromArgb(319 % 256, 199, 100), last);
+
+            // A monochrome frame (n = 1) has one byte a pixel, shown as grey.
+            GenApi.NodeFromString(camera.GetNodeFromDevice("PixelFormat"), "Mono8");
+            Snap(camera, () => { last = camera.GetBitmap().GetPixel(319, 199); return true; });
+            Assert.Equal(Color.FromArgb(64, 64, 64), last);
         }
 
         [Fact]
