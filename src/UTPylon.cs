@@ -64,10 +64,7 @@ namespace DRAVALIN.Device
             }
             m_GrabThread = null;
 
-            if (m_hGrabber != null)
-            {
-                this.Close();
-            }
+            this.Close();
 
             if (m_Buffers != null)
             {
