@@ -218,7 +218,7 @@ namespace DRAVALIN.Device
 
         public override Boolean StartCapture()
         {
-            Boolean isNotStartSucc = false;
+            Boolean isStarted = false;
             // Returns true only if a new grab thread was started; it is false while the camera is
             // closed or a grab is already running.
             if (m_Open && (!m_GrabThreadRun))
@@ -229,9 +229,9 @@ namespace DRAVALIN.Device
                 m_GrabThreadRun = true;
                 m_GrabThread = new System.Threading.Thread(new System.Threading.ThreadStart(Execute));
                 m_GrabThread.Start();
-                isNotStartSucc = true;
+                isStarted = true;
             }
-            return isNotStartSucc;
+            return isStarted;
         }
 
         public override Boolean StopCapture()
@@ -248,7 +248,7 @@ namespace DRAVALIN.Device
 
         public override Boolean Capture()
         {
-            Boolean isNotStartSucc = false;
+            Boolean isStarted = false;
             if (m_Open && (!m_GrabThreadRun))
             {
                 // Single-frame mode uses one buffer, and the thread ends after the first frame.
@@ -257,20 +257,20 @@ namespace DRAVALIN.Device
                 m_GrabThreadRun = true;
                 m_GrabThread = new System.Threading.Thread(new System.Threading.ThreadStart(Execute));
                 m_GrabThread.Start();
-                isNotStartSucc = true;
+                isStarted = true;
             }
-            return isNotStartSucc;
+            return isStarted;
         }
 
         public override Boolean GetBuffer(IntPtr hBuffer, ref UInt64 aBufferSize)
         {
-            Boolean isNotOK = false;
-            Object __lockObj = null;
+            Boolean lockTaken = false;
+            Object lockObject = null;
             try
             {
                 // The flag is set by Monitor.Enter only once the lock is held, so Exit runs only
                 // for a lock that was actually taken.
-                Monitor.Enter(__lockObj = m_LockObject, ref isNotOK);
+                Monitor.Enter(lockObject = m_LockObject, ref lockTaken);
                 if ((m_GrabbedBuffers.Count > 0))
                 {
                     // Copies the oldest queued frame, not the newest, and sets aBufferSize to its
@@ -287,7 +287,7 @@ namespace DRAVALIN.Device
             }
             finally
             {
-                if (isNotOK) Monitor.Exit(__lockObj);
+                if (lockTaken) Monitor.Exit(lockObject);
             }
             // The result only reflects whether a destination was given, and is true even when no
             // frame was queued and nothing was copied.
@@ -458,7 +458,7 @@ namespace DRAVALIN.Device
 
             isSuccess = true;
             pImg = null;
-            return isSuccess; ;
+            return isSuccess;
         }
 
         public override System.Drawing.Bitmap GetBitmap()
@@ -563,11 +563,11 @@ namespace DRAVALIN.Device
 
         public PylonImage GetCurrentImage()
         {
-            Boolean isNotOK = false;
-            Object __lockObj = null;
+            Boolean lockTaken = false;
+            Object lockObject = null;
             try
             {
-                Monitor.Enter(__lockObj = m_LockObject, ref isNotOK);
+                Monitor.Enter(lockObject = m_LockObject, ref lockTaken);
                 // Returns the oldest queued frame without removing or requeuing it.
                 if (m_GrabbedBuffers.Count > 0)
                 {
@@ -576,18 +576,18 @@ namespace DRAVALIN.Device
             }
             finally
             {
-                if (isNotOK) Monitor.Exit(__lockObj);
+                if (lockTaken) Monitor.Exit(lockObject);
             }
             return null;
         }
 
         public PylonImage GetLatestImage()
         {
-            Object __lockObj = null;
-            Boolean isNotOK = false;
+            Object lockObject = null;
+            Boolean lockTaken = false;
             try
             {
-                Monitor.Enter(__lockObj = m_LockObject, ref isNotOK);
+                Monitor.Enter(lockObject = m_LockObject, ref lockTaken);
                 // Frames are appended at the end and removed from the front, so this drops and
                 // requeues every older frame and leaves only the newest one. The lock is
                 // reentrant, which lets the grab thread call this while it already holds the lock.
@@ -602,7 +602,7 @@ namespace DRAVALIN.Device
             }
             finally
             {
-                if (isNotOK) Monitor.Exit(__lockObj);
+                if (lockTaken) Monitor.Exit(lockObject);
             }
             return null;
         }
@@ -651,35 +651,35 @@ namespace DRAVALIN.Device
         public override bool SetExposureTime(double iValue)
         {
             bool isSuccess = false;
-            NODE_HANDLE hNodeExpoure;
+            NODE_HANDLE hNodeExposure;
             int iMaxValue;
             int iMinValue;
 
             if (this.m_hDevice.IsValid)
             {
-                hNodeExpoure = GenApi.NodeMapGetNode(this.m_hNodeMap, "ExposureTimeAbs");
-                if (GenApi.NodeIsWritable(hNodeExpoure))
+                hNodeExposure = GenApi.NodeMapGetNode(this.m_hNodeMap, "ExposureTimeAbs");
+                if (GenApi.NodeIsWritable(hNodeExposure))
                 {
 
                     // The limits are truncated to whole numbers before clamping, while a value
                     // strictly inside them is written unrounded.
-                    iMaxValue = (int)GenApi.FloatGetMax(hNodeExpoure);
-                    iMinValue = (int)GenApi.FloatGetMin(hNodeExpoure);
+                    iMaxValue = (int)GenApi.FloatGetMax(hNodeExposure);
+                    iMinValue = (int)GenApi.FloatGetMin(hNodeExposure);
                     if (iValue >= iMaxValue)
                     {
-                        GenApi.FloatSetValue(hNodeExpoure, iMaxValue);
+                        GenApi.FloatSetValue(hNodeExposure, iMaxValue);
                     }
                     else if (iValue <= iMinValue)
                     {
-                        GenApi.FloatSetValue(hNodeExpoure, iMinValue);
+                        GenApi.FloatSetValue(hNodeExposure, iMinValue);
                     }
                     else
                     {
-                        GenApi.FloatSetValue(hNodeExpoure, iValue);
+                        GenApi.FloatSetValue(hNodeExposure, iValue);
                     }
                     isSuccess = true;
                 }
-                hNodeExpoure = null;
+                hNodeExposure = null;
             }
 
             return isSuccess;
@@ -778,7 +778,7 @@ namespace DRAVALIN.Device
             PylonGrabResult_t grabResult;
             PylonImage pImg;
             GCHandle hImgBuf;
-            Object __lockObj = null;
+            Object lockObject = null;
             OnGrabbingStartedEvent();
             try
             {
@@ -791,10 +791,10 @@ namespace DRAVALIN.Device
                     if (!Pylon.WaitObjectWait(m_hWait, 1000))
                     {
                         {
-                            Boolean isNotOK = false;
+                            Boolean lockTaken = false;
                             try
                             {
-                                Monitor.Enter(__lockObj = m_LockObject, ref isNotOK);
+                                Monitor.Enter(lockObject = m_LockObject, ref lockTaken);
                                 if (m_GrabbedBuffers.Count != m_NumberOfBuffersUsed)
                                 {
                                     UtLogHandler.Instance().HandleError(new UtException("A grab timeout occurred."));
@@ -802,7 +802,7 @@ namespace DRAVALIN.Device
                             }
                             finally
                             {
-                                if (isNotOK) Monitor.Exit(__lockObj);
+                                if (lockTaken) Monitor.Exit(lockObject);
                             }
                             continue;
                         }
@@ -815,10 +815,10 @@ namespace DRAVALIN.Device
                     {
                         EnqueueTakenImage(grabResult);
                         {
-                            Boolean isNotOK = false;
+                            Boolean lockTaken = false;
                             try
                             {
-                                Monitor.Enter(__lockObj = m_LockObject, ref isNotOK);
+                                Monitor.Enter(lockObject = m_LockObject, ref lockTaken);
                                 // The pinned address handed to the acquisition delegate is valid
                                 // only during the call. The handle is freed right after, and the
                                 // buffer is requeued by ReleaseImage below.
@@ -836,7 +836,7 @@ namespace DRAVALIN.Device
                             }
                             finally
                             {
-                                if (isNotOK) Monitor.Exit(__lockObj);
+                                if (lockTaken) Monitor.Exit(lockObject);
                             }
                         }
                         // Returns the frame's buffer to the grabber so the camera can fill it
@@ -1028,17 +1028,17 @@ namespace DRAVALIN.Device
 
         private void SetupGrab()
         {
-            Object __lockObj = null;
+            Object lockObject = null;
             {
-                Boolean isNotOK = false;
+                Boolean lockTaken = false;
                 try
                 {
-                    Monitor.Enter(__lockObj = m_LockObject, ref isNotOK);
+                    Monitor.Enter(lockObject = m_LockObject, ref lockTaken);
                     m_GrabbedBuffers.Clear();
                 }
                 finally
                 {
-                    if (isNotOK) Monitor.Exit(__lockObj);
+                    if (lockTaken) Monitor.Exit(lockObject);
                 }
             }
             if (m_GrabOnce)
@@ -1105,7 +1105,7 @@ namespace DRAVALIN.Device
             m_Width = grabResult.SizeX;
             m_Height = grabResult.SizeY;
             {
-                Object __lockObj = null;
+                Object lockObject = null;
                 try
                 {
                     // Mono8 and RGBA8packed frames are used as they are, so the image shares the
@@ -1113,7 +1113,7 @@ namespace DRAVALIN.Device
                     // the converter, which outputs BGRA8packed for colour or Bayer sources and
                     // Mono8 otherwise.
                     if ((grabResult.PixelType != EPylonPixelType.PixelType_Mono8)
-                        && ((EPylonPixelType)grabResult.PixelType != EPylonPixelType.PixelType_RGBA8packed))
+                        && (grabResult.PixelType != EPylonPixelType.PixelType_RGBA8packed))
                     {
                         if (!m_hConverter.IsValid)
                         {
@@ -1144,17 +1144,17 @@ namespace DRAVALIN.Device
                     else
                     {
                         item.ImageData = new PylonImage(grabResult.SizeX, grabResult.SizeY, buffer.Array,
-                                        (EPylonPixelType)grabResult.PixelType == EPylonPixelType.PixelType_RGBA8packed);
+                                        grabResult.PixelType == EPylonPixelType.PixelType_RGBA8packed);
                     }
-                    Boolean isNotOK = false;
+                    Boolean lockTaken = false;
                     try
                     {
-                        Monitor.Enter(__lockObj = m_LockObject, ref isNotOK);
+                        Monitor.Enter(lockObject = m_LockObject, ref lockTaken);
                         m_GrabbedBuffers.Add(item);
                     }
                     finally
                     {
-                        if (isNotOK) Monitor.Exit(__lockObj);
+                        if (lockTaken) Monitor.Exit(lockObject);
                     }
                 }
                 catch
@@ -1170,11 +1170,11 @@ namespace DRAVALIN.Device
         /// </summary>
         private Boolean ReleaseImage()
         {
-            Boolean isNotOK = false;
-            Object __lockObj = null;
+            Boolean lockTaken = false;
+            Object lockObject = null;
             try
             {
-                Monitor.Enter(__lockObj = m_LockObject, ref isNotOK);
+                Monitor.Enter(lockObject = m_LockObject, ref lockTaken);
                 if (m_GrabbedBuffers.Count > 0)
                 {
                     // Requeue only while grabbing. Once the run flag is cleared, the grabber is
@@ -1189,7 +1189,7 @@ namespace DRAVALIN.Device
             }
             finally
             {
-                if (isNotOK) Monitor.Exit(__lockObj);
+                if (lockTaken) Monitor.Exit(lockObject);
             }
             return false;
         }
