@@ -25,7 +25,7 @@ namespace DRAVALIN.Device
         private System.Windows.Forms.Label labelName;
         private System.Windows.Forms.Panel panelCategory;
         private System.ComponentModel.IContainer components = null;
-        private bool m_IsCollapse = false;
+        private bool m_IsExpanded = false;
 
         private PylonFeature m_Feature;
 
@@ -37,7 +37,7 @@ namespace DRAVALIN.Device
             m_Feature = aFeature;
             // The flag starts true for categories and Collapse flips it right away, so a new
             // category item opens at single-row height.
-            m_IsCollapse = m_Feature.Type == EGenApiNodeType.Category;
+            m_IsExpanded = m_Feature.Type == EGenApiNodeType.Category;
 
             CreateUI(Shift);
             Collapse();
@@ -98,8 +98,8 @@ namespace DRAVALIN.Device
             this.SuspendLayout();
             if (m_Feature.Type == EGenApiNodeType.Category)
             {
-                m_IsCollapse = !m_IsCollapse;
-                if (m_IsCollapse) this.Height += SINGLEITEMHEIGHT * m_Feature.Category.Count;
+                m_IsExpanded = !m_IsExpanded;
+                if (m_IsExpanded) this.Height += SINGLEITEMHEIGHT * m_Feature.Category.Count;
                 else this.Height = SINGLEITEMHEIGHT;
             }
             else
@@ -148,7 +148,7 @@ namespace DRAVALIN.Device
                         CreateFeatureButton(m_Feature);
                         break;
                     case EGenApiNodeType.EnumerationNode: // Enumeration values can be entered using a combo box
-                        CreateFeatureComboxBox(m_Feature);
+                        CreateFeatureComboBox(m_Feature);
                         break;
                     case EGenApiNodeType.FloatNode:
                         CreateFeatureFloatTextBox(m_Feature);
@@ -305,7 +305,7 @@ namespace DRAVALIN.Device
             }
         }
 
-        private void CreateFeatureComboxBox(PylonFeature aFeature)
+        private void CreateFeatureComboBox(PylonFeature aFeature)
         {
             ComboBox combobox = new ComboBox();
             combobox.Name = "combobox" + m_Feature.DisplayName;
@@ -357,7 +357,7 @@ namespace DRAVALIN.Device
                         {
                             // The list holds display names, so the selection is mapped back to its
                             // entry's symbolic name by matching the display name.
-                            String selectedIndex = combobox.Items[combobox.SelectedIndex].ToString();
+                            String selectedName = combobox.Items[combobox.SelectedIndex].ToString();
                             uint entries = GenApi.EnumerationGetNumEntries(feature.hNode);
 
                             for (uint i = 0; i < entries; i++)
@@ -365,7 +365,7 @@ namespace DRAVALIN.Device
                                 NODE_HANDLE handle = GenApi.EnumerationGetEntryByIndex(feature.hNode, i);
                                 if (GenApi.NodeIsAvailable(handle))
                                 {
-                                    if (GenApi.NodeGetDisplayName(handle) == selectedIndex)
+                                    if (GenApi.NodeGetDisplayName(handle) == selectedName)
                                     {
                                         String entryValue = GenApi.EnumerationEntryGetSymbolic(handle);
 
