@@ -191,19 +191,19 @@ namespace DRAVALIN.Device {
         /// Returns true once one is found, which stops the search at every level.
         /// </summary>
         private bool ChangeCollapseByName(List<PylonFeature> aFeature, string sName) {
-            bool b = false;
+            bool found = false;
             foreach (PylonFeature pf in aFeature) {
                 if (pf.Name == sName && pf.Type == EGenApiNodeType.Category) {
 
                     pf.Collapse = !pf.Collapse;
-                    b=true;
+                    found=true;
                     break;
                 }
                 else if (pf.Type == EGenApiNodeType.Category && pf.Category.Count > 0)
-                    b = ChangeCollapseByName(pf.Category, sName);
-                if (b) break;
+                    found = ChangeCollapseByName(pf.Category, sName);
+                if (found) break;
             }
-            return b;
+            return found;
         }
 
 
@@ -322,7 +322,7 @@ namespace DRAVALIN.Device {
             // changing Collapse, or the change is overwritten.
             set {
                 m_Type = value;
-                this.Collapse = (m_Type == EGenApiNodeType.Category) ? true : false;
+                this.Collapse = m_Type == EGenApiNodeType.Category;
             }
         }
         public String Name;

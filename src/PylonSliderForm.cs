@@ -202,7 +202,7 @@ namespace DRAVALIN.Device
         {
             if (m_hNode.IsValid && m_hCallbackHandle.IsValid)
             {
-                //Degregister callback. There is no danger in case the callback is already deregistered.
+                //Deregister callback. There is no danger in case the callback is already deregistered.
                 try
                 {
                     GenApi.NodeDeregisterCallback(m_hNode, m_hCallbackHandle);
